@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using sdpApi1;
 
 namespace ADL5205_regwr
@@ -87,7 +88,7 @@ namespace ADL5205_regwr
             if (args[1] != "0") OutWord |= PWUPB;
             if (args[2] != "0") OutWord |= PM;
             if (args[3] != "0") OutWord |= FA;
-            bool codeparse = Int32.TryParse(args[5], out code);
+            bool codeparse = Int32.TryParse(args[5], NumberStyles.HexNumber, null, out code);
             if (!codeparse) 
             {
                 Console.Error.WriteLine("Error when parsing reg code {0}!", args[5]);

@@ -67,6 +67,7 @@ namespace ADL5205_regwr.Tests
         [InlineData("X", "5", "A:0005 B:0005")]
         [InlineData("A", "5", "A:0005")]
         [InlineData("B", "5", "B:0005")]
+        [InlineData("X", "1A3", "A:00A3 B:00A3")]
         public void WriteSendsOneFramePerChannelAndHoldsThePowerPins(string chan, string code, string frames)
         {
             var (exit, levels, err) = Run($"1 0 1 1 {chan} {code}");
