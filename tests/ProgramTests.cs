@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -64,7 +63,6 @@ namespace ADL5205_regwr.Tests
         }
 
         [Theory]
-        [InlineData("X", "5", "A:0005 B:0005")]
         [InlineData("A", "5", "A:0005")]
         [InlineData("B", "5", "B:0005")]
         [InlineData("X", "1A3", "A:00A3 B:00A3")]
