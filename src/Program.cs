@@ -102,12 +102,12 @@ namespace ADL5205_regwr
             if (args[4] != "B") // Write Channel A 
             {
                 if (verbose) Console.Error.WriteLine("Writing {0} to Channel A", code);
-                SendBits(1, code);
+                SendBits(CSA, code);
             }
             if (args[4] != "A") // Write Channel B
             {
                 if (verbose) Console.Error.WriteLine("Writing {0} to Channel B", code);
-                SendBits(0x40, code);
+                SendBits(CSB, code);
             }
             Console.Error.WriteLine("");
             mysdpbase.disconnect();
